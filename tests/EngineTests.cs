@@ -32,6 +32,16 @@ namespace GamerRadar
 			Assert.Matches (new Regex ("^OK session=[0-9]+ sublayer=[0-9]+ condition=[0-9]+ filter=[0-9]+$"), Run ("sizes"));
 		}
 
+		[Fact]
+		public void BlockAndUnblockRunThroughTheFilteringEngine ()
+		{
+			using (var engine = new Engine ()) {
+				Assert.Equal ("OK", engine.Run ("block pc 203.0.113.0/24:3074,198.51.100.7"));
+				Assert.Equal ("OK", engine.Run ("unblock"));
+				Assert.StartsWith ("ERR", engine.Run ("block pc 203.0.113.0/x"));
+			}
+		}
+
 		/// <summary>A UDP packet from port 3000 to port 3074, or another protocol, at the given fragment offset.</summary>
 		static byte[] Packet (string source, string destination, int protocol = 17, int fragment = 0)
 		{
