@@ -32,7 +32,7 @@ namespace GamerRadar
 			var s = new Socket (AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.IP);
 			try {
 				s.Bind (new IPEndPoint (local, 0));
-				s.SetSocketOption (SocketOptionLevel.IP, SocketOptionName.AcceptConnection, true);
+				s.SetSocketOption (SocketOptionLevel.IP, SocketOptionName.HeaderIncluded, true);
 				// Turns on receive-all, so the socket gets every IPv4 packet on the interface it
 				// was bound to.
 				s.IOControl (IOControlCode.ReceiveAll, BitConverter.GetBytes (1), new byte[4]);
