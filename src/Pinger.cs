@@ -21,8 +21,7 @@ namespace GamerRadar
 		{
 			var result = new Dictionary<string, int> ();
 			var threads = new List<Thread> ();
-			foreach (var entry in ips.Count > Max ? ips.GetRange (0, Max) : ips) {
-				string ip = entry;
+			foreach (var ip in ips.Count > Max ? ips.GetRange (0, Max) : ips) {
 				// Runs one thread per host with a 128 KB stack. All hosts run at once, so at worst
 				// a call takes three timeouts, about 3.6 s.
 				var thread = new Thread (() => {
